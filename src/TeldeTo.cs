@@ -21,6 +21,7 @@ namespace AlvoNex
     using System.Web.Security;
     using System.Xml;
     using Session = AlvoNex.AlvoNexClient.Session;
+    using Configuration = AlvoNex.Iis.RDWebAccessModule.Configuration;
 
     /// <summary>
     /// Implementation of the <see cref="AlvoNexIisModule">AlvoNex IIS module</see> that
@@ -356,7 +357,7 @@ namespace AlvoNex
                                 // The module session token is always set on approval. The extra
                                 // web client cookie is only for HTML5 logins, which validate it
                                 // above on later submissions.
-                                var sessionToken = new SessionToken(username, true);
+                                var sessionToken = new SessionToken(username, true, null);
                                 sessionToken.Nonce = GenerateNonce();
 
                                 SetSessionToken(context, sessionToken);
