@@ -1,0 +1,2 @@
+<%@ Page Language="C#" ContentType="text/plain" %>
+Signed in to the RemoteApp feed as <%= User.Identity.Name %>
