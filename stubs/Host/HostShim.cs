@@ -26,6 +26,14 @@ namespace AlvoNex.Host {
                     HttpContext.Current = application.Context;
                 }));
             }
+            // Mono aborts the thread when Response.End is called in an async event handler, and at
+            // times the abort comes back as the request's error; IIS ends the request there, as
+            // written.
+            application.Error += delegate {
+                if (application.Server.GetLastError() is System.Threading.ThreadAbortException) {
+                    application.Server.ClearError();
+                }
+            };
             application.PostMapRequestHandler += delegate {
                 if (application.Context.Handler is DefaultHttpHandler) {
                     application.Context.Handler = new BufferedStaticFile();

@@ -69,7 +69,8 @@ namespace AlvoNex.Tests {
         public async Task LoginPageRedirectsToTheRootWithoutAValidSessionOrWhenAuthenticated() {
             var cookies = await Host.SignIn(@"CORP\alice");
             var login = (await Get(cookies, Host.Pages + "/en-US/Default.aspx")).Location();
-            foreach (var url in new[] { "/RDWeb/Pages/alvonex", "/RDWeb/Pages/alvonex?session=garbage", login.Replace("%3D", "A%3D") }) {
+            var authenticated = new SessionTokenGenerator(Host.Secret).Generate(new SessionToken(@"corp\alice", true, login) { Nonce = "n" }, DateTime.UtcNow);
+            foreach (var url in new[] { "/RDWeb/Pages/alvonex", "/RDWeb/Pages/alvonex?session=garbage", login.Replace("%3D", "A%3D"), "/RDWeb/Pages/alvonex?session=" + Uri.EscapeDataString(authenticated) }) {
                 Assert.Equal("/RDWeb/Pages", (await Get(cookies, url)).Location());
             }
             Assert.Equal("/RDWeb/Pages", (await Get(cookies.WithSession(@"corp\alice"), login)).Location());
