@@ -21,6 +21,10 @@ var responseTokens = new ResponseTokenGenerator(Encoding.UTF8.GetBytes(apiKey));
 IResult Error(int status, string code, string message) =>
     Results.Json(new { errors = new[] { new { code, message } } }, statusCode: status);
 
+IResult Unauthorized() => Error(401, "api.error.unauthorized", "The API key is not valid for this application.");
+
+IResult InvalidRequest() => Results.Content("<p>This sign-in request is not valid.</p>", "text/html", null, 400);
+
 bool Authorized(HttpRequest request, string application) =>
     request.Headers.Authorization == $"AlvoNex key=\"{apiKey}\"" && application == applicationId;
 
@@ -28,7 +32,7 @@ IResult Json(Session session, int status) => Results.Json(new { id = session.Id,
 
 app.MapPost("/api/applications/{application}/sessions", async (string application, HttpRequest request) => {
     if (!Authorized(request, application)) {
-        return Error(401, "api.error.unauthorized", "The API key is not valid for this application.");
+        return Unauthorized();
     }
     var body = (await JsonDocument.ParseAsync(request.Body)).RootElement;
     var username = body.GetProperty("user").GetProperty("username").GetString();
@@ -57,7 +61,7 @@ app.MapPost("/api/applications/{application}/sessions", async (string applicatio
 });
 
 app.MapGet("/api/applications/{application}/sessions/{id}", (string application, string id, HttpRequest request) =>
-    !Authorized(request, application) ? Error(401, "api.error.unauthorized", "The API key is not valid for this application.")
+    !Authorized(request, application) ? Unauthorized()
     : sessions.TryGetValue(id, out var session) ? Json(session, 200) : Error(404, "api.error.notfound.session", "No such session."));
 
 // The user's phone: pending push approvals, each approved or denied by the user.
@@ -78,7 +82,7 @@ app.MapPost("/phone/{id}", (string id, HttpRequest request) => {
 // response token for the request token it was given.
 app.MapGet("/iframe/u/{application}", (string application, string token) => {
     var request = Verify(application, token);
-    return request == null ? Results.Content("<p>This sign-in request is not valid.</p>", "text/html", null, 400) : Results.Content(
+    return request == null ? InvalidRequest() : Results.Content(
         "<!DOCTYPE html><html><head><title>AlvoNex</title></head><body>" +
         $"<p>Sign in as <b>{WebUtility.HtmlEncode(request.Username)}</b> to {WebUtility.HtmlEncode(application)}?</p>" +
         $"<form method=\"post\"><input type=\"hidden\" name=\"token\" value=\"{WebUtility.HtmlEncode(token)}\" /><button>Approve</button> " +
@@ -88,7 +92,7 @@ app.MapGet("/iframe/u/{application}", (string application, string token) => {
 app.MapPost("/iframe/u/{application}", (string application, HttpRequest request) => {
     var token = Verify(application, request.Form["token"]);
     if (token == null) {
-        return Results.Content("<p>This sign-in request is not valid.</p>", "text/html", null, 400);
+        return InvalidRequest();
     }
     var response = responseTokens.Generate(new ResponseToken { Nonce = token.Nonce, ApplicationId = token.ApplicationId, Username = token.Username }, DateTime.UtcNow);
     return Results.Content($"<script>parent.postMessage({{ responseToken: '{response}' }}, '*');</script>", "text/html");

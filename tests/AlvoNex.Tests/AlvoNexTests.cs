@@ -1,8 +1,6 @@
 using System;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using AlvoNex.IisModuleLib.Tokens;
@@ -84,23 +82,17 @@ namespace AlvoNex.Tests {
             Assert.Equal(HttpStatusCode.Found, (await HostTests.Get(tampered, page)).StatusCode);
         }
 
-        static HttpClient FeedClient(string user, CookieContainer cookies) {
-            var client = Host.Client(cookies);
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":password")));
-            return client;
-        }
-
         [Fact]
         public async Task FeedLoginWaitsForThePushApproval() {
             var cookies = new CookieContainer();
-            var approved = FeedClient(@"CORP\bob", cookies).GetAsync("/RDWeb/FeedLogin/WebFeedlogin.aspx");
+            var approved = Host.BasicClient(@"CORP\bob", cookies).GetAsync("/RDWeb/FeedLogin/WebFeedlogin.aspx");
             await Decide(@"corp\bob", "approved");
             Assert.Equal(HttpStatusCode.OK, (await approved).StatusCode);
             Assert.NotNull(cookies.GetCookies(new Uri(Host.Url))["ALVONEX_SESSION"]);
-            var denied = FeedClient(@"CORP\carol", new CookieContainer()).GetAsync("/RDWeb/FeedLogin/WebFeedlogin.aspx");
+            var denied = Host.BasicClient(@"CORP\carol", new CookieContainer()).GetAsync("/RDWeb/FeedLogin/WebFeedlogin.aspx");
             await Decide(@"corp\carol", "denied");
             Assert.Equal(HttpStatusCode.Forbidden, (await denied).StatusCode);
-            Assert.Equal(HttpStatusCode.Forbidden, (await FeedClient(@"CORP\mallory", new CookieContainer()).GetAsync("/RDWeb/FeedLogin/WebFeedlogin.aspx")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await Host.BasicClient(@"CORP\mallory", new CookieContainer()).GetAsync("/RDWeb/FeedLogin/WebFeedlogin.aspx")).StatusCode);
         }
 
         static Task<HttpResponseMessage> WebClientLogin(CookieContainer cookies) {

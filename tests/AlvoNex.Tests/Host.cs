@@ -74,12 +74,21 @@ namespace AlvoNex.Tests {
         /// <summary>
         /// Signs in to the RD Web stand-in's login page, as a browser does.
         /// </summary>
-        public static async Task<CookieContainer> SignIn(string user) {
-            var cookies = new CookieContainer();
+        public static async Task<CookieContainer> SignIn(string user, CookieContainer cookies = null) {
+            cookies = cookies ?? new CookieContainer();
             var response = await Client(cookies).PostAsync(Pages + "/en-US/login.aspx",
                 new FormUrlEncodedContent(new[] { Pair("DomainUserName", user), Pair("UserPass", "password") }));
             Assert.Equal(HttpStatusCode.Found, response.StatusCode);
             return cookies;
+        }
+
+        /// <summary>
+        /// A client that signs in with Basic authentication, as the feed applications take it.
+        /// </summary>
+        public static HttpClient BasicClient(string user, CookieContainer cookies) {
+            var client = Client(cookies);
+            client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":password")));
+            return client;
         }
 
         /// <summary>

@@ -82,9 +82,7 @@ namespace AlvoNex.Tests {
             Assert.Equal(HttpStatusCode.OK, (await Get(cookies, Host.Pages + "/en-US/Default.aspx")).StatusCode);
             await Get(cookies, Host.Pages + "/en-US/LogOff.aspx");
             Assert.Empty(cookies.GetCookies(new Uri(Host.Url))["ALVONEX_SESSION"]?.Value ?? "");
-            var relogin = new CookieContainer().WithSession(@"corp\alice");
-            await Host.Client(relogin).PostAsync(Host.Pages + "/en-US/login.aspx",
-                new FormUrlEncodedContent(new[] { Host.Pair("DomainUserName", @"CORP\alice"), Host.Pair("UserPass", "password") }));
+            var relogin = await Host.SignIn(@"CORP\alice", new CookieContainer().WithSession(@"corp\alice"));
             Assert.Empty(relogin.GetCookies(new Uri(Host.Url))["ALVONEX_SESSION"]?.Value ?? "");
         }
 
@@ -106,9 +104,7 @@ namespace AlvoNex.Tests {
 
         [Fact]
         public async Task FeedIsAlwaysAllowed() {
-            var client = Host.Client(new CookieContainer());
-            client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(@"CORP\alice:password")));
-            var response = await client.GetAsync("/RDWeb/Feed/webfeed.aspx");
+            var response = await Host.BasicClient(@"CORP\alice", new CookieContainer()).GetAsync("/RDWeb/Feed/webfeed.aspx");
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Contains("<ResourceCollection>", Text(response));
         }
