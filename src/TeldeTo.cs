@@ -318,13 +318,17 @@ namespace AlvoNex
 
                 // A web client cookie skips the approval prompt only if it verifies within the
                 // session timeout, its user matches this request's user exactly (case-sensitive),
-                // and it is marked authenticated.
+                // and it is marked authenticated. One that does not verify goes on to the approval
+                // as if there were no cookie.
                 if (isHTML5ClientApplicationLogin && context.Request.Cookies.AllKeys.Contains(WebClientSessionCookieName)) {
                     var webClientSessionTokenCookie = context.Request.Cookies.Get(WebClientSessionCookieName);
                     if (webClientSessionTokenCookie != null) {
-                        var sessionToken = webClientSessionTokenGenerator.Extract(webClientSessionTokenCookie.Value, DateTime.UtcNow, TimeSpan.FromMinutes(Conf.SessionTimeoutMins));
-                        if (sessionToken.Username.Equals(username) && sessionToken.Authenticated) {
-                            return true;
+                        try {
+                            var sessionToken = webClientSessionTokenGenerator.Extract(webClientSessionTokenCookie.Value, DateTime.UtcNow, TimeSpan.FromMinutes(Conf.SessionTimeoutMins));
+                            if (sessionToken.Username.Equals(username) && sessionToken.Authenticated) {
+                                return true;
+                            }
+                        } catch (JsonTokenGeneratorException) {
                         }
                     }
                 }

@@ -116,6 +116,14 @@ namespace AlvoNex.Tests {
             Assert.Equal(HttpStatusCode.OK, (await WebClientLogin(again)).StatusCode);
             Assert.DoesNotContain(@"corp\dave ", await Phone.GetStringAsync("/phone"));
 
+            var stale = await Host.SignIn(@"CORP\dave");
+            var expired = new WebClientSessionTokenGenerator(Host.Secret).Generate(new WebClientSessionToken(@"corp\dave", true), DateTime.UtcNow.AddMinutes(-31));
+            stale.Add(new Uri(Host.Url), new Cookie(webClient.Name, expired));
+            var renewed = WebClientLogin(stale);
+            await Decide(@"corp\dave", "approved");
+            Assert.Equal(HttpStatusCode.OK, (await renewed).StatusCode);
+            Assert.NotEqual(expired, stale.GetCookies(new Uri(Host.Url))[webClient.Name].Value);
+
             var inFrame = new HttpRequestMessage(HttpMethod.Get, Host.Pages + "/en-US/LogOff.aspx");
             inFrame.Headers.Add("Sec-Fetch-Dest", "iframe");
             await Host.Client(again).SendAsync(inFrame);
