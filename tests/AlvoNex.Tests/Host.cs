@@ -37,6 +37,7 @@ namespace AlvoNex.Tests {
             if (settings == running) {
                 return;
             }
+            Directory.CreateDirectory(Connector);
             foreach (var file in AdministratorFiles) {
                 File.Delete(Path.Combine(Connector, file));
             }
