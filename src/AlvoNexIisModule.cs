@@ -90,8 +90,8 @@ namespace AlvoNex {
 
             var uri = new Uri(context.Request.Url.AbsoluteUri);
             // Strips the application virtual path, so "/app/alvonex" becomes "/alvonex" and the
-            // login path match is independent of where the portal is mounted.
-            var absolutePath = uri.AbsolutePath.Substring(context.Request.ApplicationPath.Length);
+            // login path match is independent of where the portal is mounted, the site root too.
+            var absolutePath = uri.AbsolutePath.Substring(context.Request.ApplicationPath.TrimEnd('/').Length);
 
             if (absolutePath.Equals("/alvonex")) {
                 var sessionToken = this.getSessionTokenFromCookie(context);
@@ -256,7 +256,7 @@ namespace AlvoNex {
                             var sessionTokenString = this.sessionTokenGenerator.Generate(sessionToken, DateTime.UtcNow);
                             // The whole signed token travels in the query string and is escaped
                             // because base64 contains '+', '/' and '='.
-                            context.Response.Redirect(context.Request.ApplicationPath + "/alvonex?session=" + Uri.EscapeDataString(sessionTokenString));
+                            context.Response.Redirect(context.Request.ApplicationPath.TrimEnd('/') + "/alvonex?session=" + Uri.EscapeDataString(sessionTokenString));
                             context.Response.End();
                         }
                     }
@@ -362,7 +362,7 @@ namespace AlvoNex {
                     var sessionToken = new SessionToken(user, false, context.Request.Url.AbsoluteUri);
                     var sessionTokenString = this.sessionTokenGenerator.Generate(sessionToken, DateTime.UtcNow);
                     context.Response.SetCookie(new HttpCookie(SessionCookieName, sessionTokenString) { Secure = true, HttpOnly = true, Expires = DateTime.UtcNow.AddMinutes(Conf.SessionTimeoutMins) });
-                    context.Response.Redirect(string.Format("{0}/alvonex", context.Request.ApplicationPath));
+                    context.Response.Redirect(string.Format("{0}/alvonex", context.Request.ApplicationPath.TrimEnd('/')));
                     context.Response.End();
                 }
             }

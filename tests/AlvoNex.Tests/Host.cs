@@ -19,6 +19,8 @@ namespace AlvoNex.Tests {
     static class Host {
         public const string Url = "https://localhost:8443";
         public const string Pages = Url + "/RDWeb/Pages";
+        /// <summary>The Pages application mounted again at the site root.</summary>
+        public const string Root = "https://localhost:8444";
         public const string Connector = "/Cyphercor/AlvoNex RD Web Access Connector";
         public static readonly byte[] Secret = Encoding.UTF8.GetBytes("demo-secret");
         public static readonly byte[] ApiKey = Encoding.UTF8.GetBytes("demo-api-key");
@@ -75,9 +77,9 @@ namespace AlvoNex.Tests {
         /// <summary>
         /// Signs in to the RD Web stand-in's login page, as a browser does.
         /// </summary>
-        public static async Task<CookieContainer> SignIn(string user, CookieContainer cookies = null) {
+        public static async Task<CookieContainer> SignIn(string user, CookieContainer cookies = null, string pages = Pages) {
             cookies = cookies ?? new CookieContainer();
-            var response = await Client(cookies).PostAsync(Pages + "/en-US/login.aspx",
+            var response = await Client(cookies).PostAsync(pages + "/en-US/login.aspx",
                 new FormUrlEncodedContent(new[] { Pair("DomainUserName", user), Pair("UserPass", "password") }));
             Assert.Equal(HttpStatusCode.Found, response.StatusCode);
             return cookies;

@@ -63,6 +63,10 @@ namespace AlvoNex.Tests {
             var request = new RequestTokenGenerator(Host.ApiKey).Extract(requestToken, DateTime.UtcNow, TimeSpan.FromMinutes(1));
             Assert.Equal((@"corp\alice", "rdweb-demo"), (request.Username, request.ApplicationId));
             Assert.Contains("Displaying AlvoNex login page for corp\\alice", Host.EventLog());
+            var atRoot = await Host.SignIn(@"CORP\alice", null, Host.Root);
+            login = (await Get(atRoot, Host.Root + "/en-US/Default.aspx")).Location();
+            Assert.StartsWith("/alvonex?session=", login);
+            Assert.Contains("<title>AlvoNex verification</title>", Text(await Get(atRoot, Host.Root + login)));
         }
 
         [Fact]
