@@ -534,14 +534,16 @@ namespace AlvoNex {
                         var groupsToQuery = challengeGroupsSet;
                         var splitUsername = user.Split(new[] { '\\' });
                         try {
-                            var principalContext = new PrincipalContext(ContextType.Domain, splitUsername[0]);
-                            var userPrincipal = UserPrincipal.FindByIdentity(principalContext, splitUsername[1]);
-                            foreach (var groupName in groupsToQuery) {
-                                var groupPrincipal = GroupPrincipal.FindByIdentity(principalContext, groupName);
-                                // Groups that cannot be found are skipped rather than treated as
-                                // errors.
-                                if (groupPrincipal != null && userPrincipal.IsMemberOf(groupPrincipal)) {
-                                    return false;
+                            using (var principalContext = new PrincipalContext(ContextType.Domain, splitUsername[0]))
+                            using (var userPrincipal = UserPrincipal.FindByIdentity(principalContext, splitUsername[1])) {
+                                foreach (var groupName in groupsToQuery) {
+                                    using (var groupPrincipal = GroupPrincipal.FindByIdentity(principalContext, groupName)) {
+                                        // Groups that cannot be found are skipped rather than
+                                        // treated as errors.
+                                        if (groupPrincipal != null && userPrincipal.IsMemberOf(groupPrincipal)) {
+                                            return false;
+                                        }
+                                    }
                                 }
                             }
                         } catch (Exception e) {

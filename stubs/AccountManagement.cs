@@ -11,7 +11,10 @@ namespace System.DirectoryServices.AccountManagement {
         ApplicationDirectory
     }
 
-    public class PrincipalContext {
+    /// <summary>
+    /// Holds no connection or handle here, so there is nothing to release.
+    /// </summary>
+    public class PrincipalContext : IDisposable {
         public PrincipalContext(ContextType contextType, string name) {
             ContextType = contextType;
             Name = name;
@@ -27,9 +30,17 @@ namespace System.DirectoryServices.AccountManagement {
             return File.ReadAllLines(file).Select(l => l.Split(':'))
                 .FirstOrDefault(f => f.Length > 3 && string.Equals(f[0], name, StringComparison.OrdinalIgnoreCase));
         }
+
+        public void Dispose() {
+        }
     }
 
-    public class UserPrincipal {
+    public abstract class Principal : IDisposable {
+        public void Dispose() {
+        }
+    }
+
+    public class UserPrincipal : Principal {
         UserPrincipal(string name) {
             this.name = name;
         }
@@ -46,7 +57,7 @@ namespace System.DirectoryServices.AccountManagement {
         readonly string name;
     }
 
-    public class GroupPrincipal {
+    public class GroupPrincipal : Principal {
         GroupPrincipal(string[] members) {
             Members = members;
         }
