@@ -119,12 +119,12 @@ namespace AlvoNex {
                 }
 
                 // A token without a nonce or redirect target, or one already authenticated, was
-                // not produced by the challenge redirect below. Response.End normally aborts the
-                // request here through a thread abort, so execution does not continue.
+                // not produced by the challenge redirect below.
                 if (sessionTokenFromUri.Nonce == null || sessionTokenFromUri.Authenticated || sessionTokenFromUri.RedirectUri == null) {
                     // These are all unexpected. Redirect.
                     context.Response.Redirect(context.Request.ApplicationPath);
                     context.Response.End();
+                    return;
                 }
 
                 if (context.Request.HttpMethod == HttpMethod.Post.Method) {
@@ -296,11 +296,12 @@ namespace AlvoNex {
         }
 
         protected void Log(string message, EventLogEntryType type) {
-            var eventLog = new EventLog{
+            using (var eventLog = new EventLog{
                 Log = "AlvoNex",
                 Source = Conf.LogSource
-            };
-            eventLog.WriteEntry(message, type);
+            }) {
+                eventLog.WriteEntry(message, type);
+            }
         }
 
         protected abstract string GetCurrentUser(HttpContext context);
@@ -601,9 +602,9 @@ namespace AlvoNex {
             var forwardedIpAddressHeaderNameFile = instance.Conf.ForwardedIpAddressHeaderNameFile;
             if (File.Exists(forwardedIpAddressHeaderNameFile)) {
                 try {
-                    // The header name file is read as is, so a trailing newline in it becomes part
-                    // of the ServerVariables key.
-                    forwardedIpAddressHeaderName = File.ReadAllText(forwardedIpAddressHeaderNameFile);
+                    // Trimmed, so a trailing newline in the file is not part of the ServerVariables
+                    // key.
+                    forwardedIpAddressHeaderName = File.ReadAllText(forwardedIpAddressHeaderNameFile).Trim();
                 }
                 catch (Exception e) {
                     instance.Log("Unable to read " + forwardedIpAddressHeaderNameFile + ": " + e.Message, EventLogEntryType.Error);
