@@ -84,14 +84,18 @@ namespace AlvoNex.Security {
         /// derived from the shared key.
         /// </summary>
         private static byte[] generateToken(int pbkdf2Iterations, byte[] key, DateTime dateTime, byte[] data) {
-            var random = new RNGCryptoServiceProvider();
             var salt = new byte[32];
             var iv = new byte[16];
-            random.GetBytes(salt);
-            random.GetBytes(iv);
+            using (var random = new RNGCryptoServiceProvider()) {
+                random.GetBytes(salt);
+                random.GetBytes(iv);
+            }
             // 64 derived bytes are split in half: the first 32 are the AES-256 key and the last 32
             // are the HMAC-SHA256 key.
-            var derivedBytes = new Rfc2898DeriveBytes(key, salt, pbkdf2Iterations).GetBytes(64);
+            byte[] derivedBytes;
+            using (var deriveBytes = new Rfc2898DeriveBytes(key, salt, pbkdf2Iterations)) {
+                derivedBytes = deriveBytes.GetBytes(64);
+            }
             var encryptionKey = new byte[32];
             var hmacKey = new byte[32];
             Array.Copy(derivedBytes, 0, encryptionKey, 0, 32);
@@ -105,7 +109,7 @@ namespace AlvoNex.Security {
                 aesAlg.Mode = CipherMode.CBC;
                 aesAlg.Padding = PaddingMode.PKCS7;
                 aesAlg.IV = iv;
-                var encryptor = aesAlg.CreateEncryptor();
+                using (var encryptor = aesAlg.CreateEncryptor())
                 using (var ms = new MemoryStream()) {
                     using (var cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write)) {
                         using (var bw = new BinaryWriter(cs)) {
@@ -118,10 +122,11 @@ namespace AlvoNex.Security {
                 }
             }
             var signedData = salt.Concat(iv).Concat(ciphertext).ToArray();
-            var hmacAlgorithm = new HMACSHA256(hmacKey);
             // Encrypt-then-MAC: the HMAC covers the salt, IV and ciphertext, and is placed in
             // front of them.
-            return hmacAlgorithm.ComputeHash(signedData).Concat(signedData).ToArray();
+            using (var hmacAlgorithm = new HMACSHA256(hmacKey)) {
+                return hmacAlgorithm.ComputeHash(signedData).Concat(signedData).ToArray();
+            }
         }
         /// <summary>
         /// Returns false on any malformed input, because every exception is caught; a token shorter
@@ -134,15 +139,26 @@ namespace AlvoNex.Security {
                 var hmac = token.Take(32).ToArray();
                 var signedPart = token.Skip(32).ToArray();
                 var salt = signedPart.Take(32).ToArray();
-                var derivedBytes = new Rfc2898DeriveBytes(key, salt, pbkdf2Iterations).GetBytes(64);
+                byte[] derivedBytes;
+                using (var deriveBytes = new Rfc2898DeriveBytes(key, salt, pbkdf2Iterations)) {
+                    derivedBytes = deriveBytes.GetBytes(64);
+                }
                 var encryptionKey = new byte[32];
                 var hmacKey = new byte[32];
                 Array.Copy(derivedBytes, 0, encryptionKey, 0, 32);
                 Array.Copy(derivedBytes, 32, hmacKey, 0, 32);
-                var hmacAlgorithm = new HMACSHA256(hmacKey);
+                byte[] computedHmac;
+                using (var hmacAlgorithm = new HMACSHA256(hmacKey)) {
+                    computedHmac = hmacAlgorithm.ComputeHash(signedPart);
+                }
                 // The MAC is checked before any decryption, so tampered ciphertext never reaches
-                // the padding check.
-                if (!Convert.ToBase64String(hmacAlgorithm.ComputeHash(signedPart)).Equals(Convert.ToBase64String(hmac))) {
+                // the padding check. Every byte is compared, so the time taken does not tell how
+                // many leading bytes match.
+                var difference = computedHmac.Length ^ hmac.Length;
+                for (var i = 0; i < computedHmac.Length && i < hmac.Length; i++) {
+                    difference |= computedHmac[i] ^ hmac[i];
+                }
+                if (difference != 0) {
                     return false;
                 }
                 var iv = signedPart.Skip(32).Take(16).ToArray();
@@ -154,7 +170,7 @@ namespace AlvoNex.Security {
                     aesAlg.Mode = CipherMode.CBC;
                     aesAlg.Padding = PaddingMode.PKCS7;
                     aesAlg.IV = iv;
-                    var decryptor = aesAlg.CreateDecryptor();
+                    using (var decryptor = aesAlg.CreateDecryptor())
                     using (var ms = new MemoryStream(ciphertext)) {
                         using (var cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read)) {
                             var outputStream = new MemoryStream();
