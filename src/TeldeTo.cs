@@ -633,74 +633,85 @@ namespace AlvoNex
 
             // Create a temporary file for the unsigned RDP file that we then sign
             string tempFile = Path.GetTempFileName();
-            // File.OpenWrite does not truncate, but GetTempFileName creates an empty file, so no
-            // stale bytes remain.
-            using (BinaryWriter writer = new BinaryWriter(File.OpenWrite(tempFile)))
+            try
             {
-                foreach (KeyValuePair<string, string> entry in properties)
+                // File.OpenWrite does not truncate, but GetTempFileName creates an empty file, so
+                // no stale bytes remain.
+                using (BinaryWriter writer = new BinaryWriter(File.OpenWrite(tempFile)))
                 {
-                    writer.Write(Encoding.UTF8.GetBytes(entry.Key + ":" + entry.Value + "\n"));
-                }
-            }
-
-            string arguments = "";
-            switch (rdVersion)
-            {
-                case RDVersion.WINDOWS_SERVER_2012_R2:
-                    // 2012 R2's rdpsign takes a SHA-1 thumbprint; later releases use /sha256.
-                    arguments = "/sha1 " + QuoteCommandLineArgument(Conf.SsoCertificateThumbprint) + " " + QuoteCommandLineArgument(tempFile);
-                    break;
-                case RDVersion.WINDOWS_SERVER_2016:
-                case RDVersion.WINDOWS_SERVER_2019:
-                default:
-                    arguments = "/sha256 " + QuoteCommandLineArgument(Conf.SsoCertificateThumbprint) + " " + QuoteCommandLineArgument(tempFile);
-                    break;
-            }
-
-            Process process = new Process
-            {
-                StartInfo = new ProcessStartInfo
-                {
-                    FileName = "rdpsign.exe",
-                    Arguments = arguments,
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                    CreateNoWindow = true
-                }
-            };
-
-            process.Start();
-            // Waits at most 10 seconds. If the process is still running after that, reading
-            // ExitCode throws.
-            process.WaitForExit(10000); // Can't live forever
-
-            if (process.ExitCode != 0)
-            {
-                Log(
-                    "Unable to sign RDP file using certificate with thumbprint \"" +
-                        Conf.SsoCertificateThumbprint + "\" due to error: " +
-                        process.StandardOutput.ReadToEnd(),
-                    EventLogEntryType.Warning);
-            }
-
-            // The file is returned whether or not signing succeeded. Blank lines are dropped and
-            // line endings are normalized to CRLF.
-            using (StreamReader reader = new StreamReader(File.OpenRead(tempFile)))
-            {
-                string line;
-                while ((line = reader.ReadLine()) != null)
-                {
-                    if (line.Length > 0)
+                    foreach (KeyValuePair<string, string> entry in properties)
                     {
-                        context.Response.BinaryWrite(Encoding.UTF8.GetBytes(line + "\r\n"));
+                        writer.Write(Encoding.UTF8.GetBytes(entry.Key + ":" + entry.Value + "\n"));
+                    }
+                }
+
+                string arguments = "";
+                switch (rdVersion)
+                {
+                    case RDVersion.WINDOWS_SERVER_2012_R2:
+                        // 2012 R2's rdpsign takes a SHA-1 thumbprint; later releases use /sha256.
+                        arguments = "/sha1 " + QuoteCommandLineArgument(Conf.SsoCertificateThumbprint) + " " + QuoteCommandLineArgument(tempFile);
+                        break;
+                    case RDVersion.WINDOWS_SERVER_2016:
+                    case RDVersion.WINDOWS_SERVER_2019:
+                    default:
+                        arguments = "/sha256 " + QuoteCommandLineArgument(Conf.SsoCertificateThumbprint) + " " + QuoteCommandLineArgument(tempFile);
+                        break;
+                }
+
+                using (Process process = new Process
+                {
+                    StartInfo = new ProcessStartInfo
+                    {
+                        FileName = "rdpsign.exe",
+                        Arguments = arguments,
+                        UseShellExecute = false,
+                        RedirectStandardOutput = true,
+                        RedirectStandardError = true,
+                        CreateNoWindow = true
+                    }
+                })
+                {
+                    process.Start();
+                    // The error output is drained as it comes, so a full pipe cannot block it.
+                    process.BeginErrorReadLine();
+                    // Waits at most 10 seconds, then kills it, which fails the signing.
+                    if (!process.WaitForExit(10000)) // Can't live forever
+                    {
+                        process.Kill();
+                        process.WaitForExit();
+                    }
+
+                    if (process.ExitCode != 0)
+                    {
+                        Log(
+                            "Unable to sign RDP file using certificate with thumbprint \"" +
+                                Conf.SsoCertificateThumbprint + "\" due to error: " +
+                                process.StandardOutput.ReadToEnd(),
+                            EventLogEntryType.Warning);
+                    }
+                }
+
+                // The file is returned whether or not signing succeeded. Blank lines are dropped
+                // and line endings are normalized to CRLF.
+                using (StreamReader reader = new StreamReader(File.OpenRead(tempFile)))
+                {
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        if (line.Length > 0)
+                        {
+                            context.Response.BinaryWrite(Encoding.UTF8.GetBytes(line + "\r\n"));
+                        }
                     }
                 }
             }
-
-            // Deletion is skipped if an exception is thrown above, which leaves the temp file
-            // behind.
-            File.Delete(tempFile);
+            finally
+            {
+                // Deleted even when signing or reading fails, so the SSO token does not stay on
+                // disk.
+                File.Delete(tempFile);
+            }
 
             context.Response.Flush();
 
