@@ -27,7 +27,7 @@ namespace AlvoNex
     /// Implementation of the <see cref="AlvoNexIisModule">AlvoNex IIS module</see> that
     /// integrates with Microsoft's RD Web Access.
     /// </summary>
-    public class TeldeTo : AlvoNexIisModule<Configuration>
+    public class RDWebAccessModule : AlvoNexIisModule<Configuration>
     {
         /// <summary>
         /// Cookie that remembers an approved HTML5 web client sign-in; it is set after approval and
@@ -73,7 +73,7 @@ namespace AlvoNex
         private AlvoNexClient alvoNexClient;
         private WebClientSessionTokenGenerator webClientSessionTokenGenerator;
 
-        public TeldeTo() : base(ConfigurationFactory.Make())
+        public RDWebAccessModule() : base(ConfigurationFactory.Make())
         {
             webClientSessionTokenGenerator = new WebClientSessionTokenGenerator(Conf.SecretKey);
 
