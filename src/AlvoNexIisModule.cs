@@ -53,21 +53,19 @@ namespace AlvoNex {
             // Session tokens are keyed with the secret key, while request and response tokens are
             // keyed with the API key, so a token of one kind cannot be replayed as the other even
             // apart from the identifier prefixes.
-            var apiSecret = Conf.SecretKey;
-
-            sessionTokenGenerator = new SessionTokenGenerator(apiSecret);
+            sessionTokenGenerator = new SessionTokenGenerator(Conf.SecretKey);
             requestTokenGenerator = new RequestTokenGenerator(System.Text.Encoding.UTF8.GetBytes(Conf.ApiKey));
             responseTokenGenerator = new ResponseTokenGenerator(System.Text.Encoding.UTF8.GetBytes(Conf.ApiKey));
 
             // register events
-            var pp = new EventHandlerTaskAsyncHelper(PostAuthorizeRequest);
+            var postAuthorizeRequestHelper = new EventHandlerTaskAsyncHelper(PostAuthorizeRequest);
             // Runs after IIS/ASP.NET authorization, so the user name returned by GetCurrentUser is
             // already set when the challenge decision is made.
-            context.AddOnPostAuthorizeRequestAsync(pp.BeginEventHandler, pp.EndEventHandler);
+            context.AddOnPostAuthorizeRequestAsync(postAuthorizeRequestHelper.BeginEventHandler, postAuthorizeRequestHelper.EndEventHandler);
             // EndRequest is where a buffered response gets handed to the transformer chosen during
             // PostAuthorize.
-            var er = new EventHandlerTaskAsyncHelper(Application_EndRequestTask);
-            context.AddOnEndRequestAsync(er.BeginEventHandler, er.EndEventHandler);
+            var endRequestHelper = new EventHandlerTaskAsyncHelper(Application_EndRequestTask);
+            context.AddOnEndRequestAsync(endRequestHelper.BeginEventHandler, endRequestHelper.EndEventHandler);
         }
 
         /// <summary>
@@ -272,8 +270,8 @@ namespace AlvoNex {
             return DateTime.UtcNow.AddMinutes(Conf.SessionTimeoutMins);
         }
 
-        protected void AddResponseTransformer(ResponseTransformer responseTransfer) {
-            responseTransformers.Add(responseTransfer);
+        protected void AddResponseTransformer(ResponseTransformer responseTransformer) {
+            responseTransformers.Add(responseTransformer);
         }
 
         protected void SetSessionToken(HttpContext httpContext, SessionToken sessionToken) {

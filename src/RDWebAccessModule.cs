@@ -80,11 +80,11 @@ namespace AlvoNex
             // Build 17623 and above on major version 10 is treated as Server 2019, and below it as
             // 2016. Any other version leaves rdVersion at UNKNOWN, which later code handles like
             // 2016/2019.
-            Version winVersionCheck = Environment.OSVersion.Version;
+            Version windowsVersion = Environment.OSVersion.Version;
             // See https://msdn.microsoft.com/en-us/library/windows/desktop/ms724833(v=vs.85).aspx.
-            if (winVersionCheck.Major == 10)
+            if (windowsVersion.Major == 10)
             {
-                if (winVersionCheck.Build >= 17623)
+                if (windowsVersion.Build >= 17623)
                 {
                     rdVersion = RDVersion.WINDOWS_SERVER_2019;
                 }
@@ -93,7 +93,7 @@ namespace AlvoNex
                     rdVersion = RDVersion.WINDOWS_SERVER_2016;
                 }
             }
-            else if (winVersionCheck.Major == 6 && winVersionCheck.Minor == 3)
+            else if (windowsVersion.Major == 6 && windowsVersion.Minor == 3)
             {
                 rdVersion = RDVersion.WINDOWS_SERVER_2012_R2;
             }
@@ -607,10 +607,10 @@ namespace AlvoNex
                 }
             }
 
-            var tskPropertyName = "autoreconnection enabled";
-            properties.Remove(tskPropertyName);
+            var autoReconnectionPropertyName = "autoreconnection enabled";
+            properties.Remove(autoReconnectionPropertyName);
             // Automatic reconnection is forced off.
-            properties.Add(tskPropertyName, "i:0");
+            properties.Add(autoReconnectionPropertyName, "i:0");
 
             // The token signs the UTF-8 bytes of the current user name, which the gateway checks
             // against the connecting user.
