@@ -4,16 +4,12 @@ using AlvoNex.Iis;
 
 namespace AlvoNex.Iis.RDWebAccessModule {
     class ConfigurationFactory {
-        /// <summary>
-        /// This must match the path passed to configurationUtil below, which repeats the same
-        /// literal.
-        /// </summary>
         const string RegistryRoot = @"HKEY_LOCAL_MACHINE\SOFTWARE\Lannomex\AlvoNex RD Web Access Connector";
         const string LogSource = "AlvoNex RD Web Access Connector";
         const string AppPath = "/RDWeb";
         const string LogoutPath = @"/RDWeb/Pages/en-US/LogOff.aspx";
         static string fileRoot = $@"{Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)}\Cyphercor\AlvoNex RD Web Access Connector";
-        static ConfigurationUtil configurationUtil = new ConfigurationUtil("HKEY_LOCAL_MACHINE\\SOFTWARE\\Lannomex\\AlvoNex RD Web Access Connector");
+        static ConfigurationUtil configurationUtil = new ConfigurationUtil(RegistryRoot);
 
         public static Configuration Make() {
             var userAgent = Util.UserAgent();
